@@ -40,7 +40,7 @@ namespace MilaTra
 
 
             // Load window from web - we cant embed security/identity stuff here
-            webViewApp.Source = new Uri("https://portal.example/Signin");
+            webViewApp.Source = new Uri($"{Form1.websiteRoot}/Signin");
 
         }
 

@@ -45,6 +45,7 @@ namespace MilaTra
             notifyIconObject.Icon = (Icon)resources.GetObject("notifyIconObject.Icon");
             notifyIconObject.Text = "JalviDex app";
             notifyIconObject.Visible = true;
+            notifyIconObject.MouseDoubleClick += SystemTrayIconDoubleClick;
             // 
             // Form1
             // 

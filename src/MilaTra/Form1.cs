@@ -29,6 +29,7 @@ using Timer = System.Windows.Forms.Timer;
 using System.Security;
 using System.Security.Principal;
 using System.Web;
+using System.Security.Cryptography.X509Certificates;
 
 namespace MilaTra
 {
@@ -37,7 +38,7 @@ namespace MilaTra
         public static string device_id = null;
 
         // App Settings
-        private static string websiteRoot = "https://familyguard.example";
+        internal static string websiteRoot = ConfigurationManager.AppSettings["websiteRoot"] ?? "https://familyguard.example";
 
         public static AccountInfo accountInfo = new AccountInfo();
 
@@ -109,6 +110,8 @@ namespace MilaTra
             // Context menu for system tray
             var contextMenu = new ContextMenu();
             contextMenu.MenuItems.Add("Show App", new EventHandler(ContextMenuShowApp));
+            contextMenu.MenuItems.Add("Add child", new EventHandler(btnAddChild_Click));
+            contextMenu.MenuItems.Add("Assign users", new EventHandler(button2_Click));
             contextMenu.MenuItems.Add("Exit", new EventHandler(ContextMenuExit));
             notifyIconObject.ContextMenu = contextMenu;
 
@@ -229,7 +232,7 @@ namespace MilaTra
             // it cannot break the element structure. Ticks come from local time, so each call
             // produces a different value even for the same URL.
             string xml = EncodeToBase64($"<x><u>{current_username}</u><url>{HttpUtility.HtmlEncode(url)}</url><did>{device_id}</did><t>{DateTime.Now.Ticks}</t></x>");
-            return $"https://familyguard.example/Allow?xd={HttpUtility.UrlEncode(xml)}";
+            return $"{websiteRoot}/Allow?xd={HttpUtility.UrlEncode(xml)}";
         }
 
         private async void Form1_Load(object sender, EventArgs e)
@@ -245,6 +248,9 @@ namespace MilaTra
                 device_id = ComputerIdentifier.GetUniqueComputerId();
                 Logger.Info($"Generated device ID: {device_id}");
 
+                // Settings channel: the portal answers the registration with this device's settings.
+                _ = RegisterWithServer();
+
                 // Each launch gets a fresh random WebView2 user-data folder, so cookies and
                 // sign-in state never carry over between runs. File.Exists on a new random name is
                 // false, so the folder is always created.
@@ -259,7 +265,7 @@ namespace MilaTra
                 var env = await CoreWebView2Environment.CreateAsync(null, tempDirectory);
                 await webViewMain.EnsureCoreWebView2Async(env);
 
-                webViewMain.Source = new Uri(WithDeviceId("https://familyguard.example/Signin?type=desktop"));
+                webViewMain.Source = new Uri(WithDeviceId($"{websiteRoot}/Signin?type=desktop"));
                 webViewMain.CoreWebView2.PermissionRequested += WebView2_PermissionRequested;
 
                 webViewMain.CoreWebView2.Settings.AreDevToolsEnabled = false; // disable-dev-tools
@@ -270,6 +276,9 @@ namespace MilaTra
 
                 FormBorderStyle = FormBorderStyle.Sizable;
                 TopMost = false;
+
+                // Started with --hidden: only the tray icon stays.
+                if (runAppAsHidden) HideApplication();
 
                 // Clears a leftover system proxy on 8080 from an earlier run, so pages still load
                 // before this app's proxy starts.
@@ -305,6 +314,9 @@ namespace MilaTra
                 {
                     is_eltabex_user = current3eyesUsers.Any(x => x.ToLower() == current_username);
                 }
+
+                // A child's Windows account browses through the filtering proxy.
+                if (is_eltabex_user) RunProxy();
 
                 // set run at startup so CysaRia can do the work
                 SetAppToRunForAll3EyesUsers();
@@ -367,7 +379,7 @@ namespace MilaTra
                 using (HttpClient client = CreateDirectHttpClient(30))
                 {
                     // Build API URL with query parameters
-                    string apiUrl = $"https://familyguard.example/api/GetUsersForDeviceId?deviceId={Uri.EscapeDataString(device_id)}";
+                    string apiUrl = $"{websiteRoot}/api/GetUsersForDeviceId?deviceId={Uri.EscapeDataString(device_id)}";
                     Logger.Info($"Calling GET API: {apiUrl}");
 
                     // Send GET request
@@ -642,7 +654,7 @@ namespace MilaTra
             {
                 if (!NeedsOnboarding()) return;
 
-                using var wizard = new OnboardingForm(parentAddChild: false);
+                using var wizard = new OnboardingForm(forceCreateChildPage: false);
                 Logger.Info($"Showing onboarding wizard — machine state still needs setup");
                 wizard.ShowDialog(this);
             }
@@ -676,7 +688,7 @@ namespace MilaTra
         {
             try
             {
-                using var wizard = new OnboardingForm(parentAddChild: true);
+                using var wizard = new OnboardingForm(forceCreateChildPage: true);
                 wizard.ShowDialog(this);
             }
             catch (Exception ex)
@@ -823,7 +835,7 @@ namespace MilaTra
         public async void RunProxy()
         {
             // run proxy
-            if (proxyManager == null) proxyManager = new ProxyServerManager(Logger, 8000, "https://familyguard.example/Allow");
+            if (proxyManager == null) proxyManager = new ProxyServerManager(Logger, 8000, $"{websiteRoot}/Allow");
 
             // Settings are loaded before the proxy starts, so the first requests are filtered with
             // current rules. A fetch failure is logged and the proxy starts anyway.
@@ -976,7 +988,7 @@ namespace MilaTra
             this.Visible = false;
 
             // Navigating to the sign-out handler clears the parent session when the window hides.
-            webViewMain.Source = new Uri($"https://familyguard.example/Signin?handler=Signout");
+            webViewMain.Source = new Uri($"{websiteRoot}/Signin?handler=Signout");
         }
 
         public void ShowApplication()
@@ -987,7 +999,7 @@ namespace MilaTra
             Activate(); // Bring to the front
 
             // Reloads the sign-in page, so the parent signs in again after each show.
-            webViewMain.Source = new Uri(WithDeviceId($"https://familyguard.example/Signin?type=desktop"));
+            webViewMain.Source = new Uri(WithDeviceId($"{websiteRoot}/Signin?type=desktop"));
         }
 
         private void OnSharedUsersUpdated(List<User> users)
@@ -1287,6 +1299,40 @@ namespace MilaTra
             catch (Exception ex)
             {
                 Logger.Error($"Error preparing manager startup report: {ex.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Adds the proxy's root certificate to the machine's trusted roots, from where CopyCertificateToAppData
+        /// finds it. A missing file is logged.
+        /// </summary>
+        private async Task InstallProxyCertificate()
+        {
+            try
+            {
+                string programFilesPath = Environment.GetEnvironmentVariable("ProgramW6432")
+                                         ?? Environment.GetEnvironmentVariable("ProgramFiles")
+                                         ?? @"C:\Program Files";
+                string certPath = Path.Combine(programFilesPath, "JalviDex", "Certificates", "rootCert.pfx");
+                if (!File.Exists(certPath)) certPath = Path.Combine(Directory.GetCurrentDirectory(), "rootCert.pfx");
+                if (!File.Exists(certPath))
+                {
+                    Logger.Warn($"Proxy certificate not found, not installed: {certPath}");
+                    return;
+                }
+
+                // The same password ProxyServerManager passes to the proxy.
+                var certificate = new X509Certificate2(certPath, "password");
+                using (var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(certificate);
+                }
+                Logger.Info($"Installed proxy root certificate {certificate.Thumbprint} from {certPath}");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error($"Error installing proxy certificate: {ex.Message}");
             }
         }
 

@@ -54,14 +54,17 @@ namespace MilaTra
             try
             {
                 // The watcher sees every .json file in the directory. OnFileChanged then keeps
-                // only events for the shared file.
+                // only events for the shared file. A save moves a temporary file into place, which
+                // is seen as a file created or renamed rather than changed.
                 _watcher = new FileSystemWatcher(_sharedDirectory, "*.json")
                 {
-                    NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite,
+                    NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.FileName,
                     EnableRaisingEvents = true
                 };
 
                 _watcher.Changed += OnFileChanged;
+                _watcher.Created += OnFileChanged;
+                _watcher.Renamed += OnFileChanged;
 
                 Logger.Info("FileSystemWatcher initialized successfully");
             }
