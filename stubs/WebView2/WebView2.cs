@@ -27,30 +27,25 @@ namespace Microsoft.Web.WebView2.WinForms
         private static readonly List<WebView2> ReadyViews = new List<WebView2>();
         private static Thread standardInputReader;
 
-        private readonly TextBox page = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+        private string shown = "";
         private Uri source;
-
-        public WebView2()
-        {
-            Controls.Add(page);
-        }
 
         public bool AllowExternalDrop { get; set; }
         public CoreWebView2CreationProperties CreationProperties { get; set; }
         public double ZoomFactor { get; set; } = 1;
         public CoreWebView2 CoreWebView2 { get; private set; }
 
-        public Color DefaultBackgroundColor
-        {
-            get => page.BackColor;
-            set => page.BackColor = value;
-        }
+        public Color DefaultBackgroundColor { get; set; } = Color.White;
 
         /// <summary>The text shown in the control: the loaded page, followed by what the host posted to it.</summary>
         public override string Text
         {
-            get => page.Text;
-            set => page.Text = (value ?? "").Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+            get => shown;
+            set
+            {
+                shown = value ?? "";
+                Invalidate();
+            }
         }
 
         public Uri Source
@@ -95,6 +90,12 @@ namespace Microsoft.Web.WebView2.WinForms
             Text = htmlContent;
         }
 
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.Clear(DefaultBackgroundColor);
+            TextRenderer.DrawText(e.Graphics, shown, Font, ClientRectangle, Color.Black, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
+        }
+
         internal void AppendText(string text)
         {
             Text = Text + Environment.NewLine + text;
@@ -102,21 +103,21 @@ namespace Microsoft.Web.WebView2.WinForms
 
         private async void Load(Uri uri)
         {
-            string shown;
+            string page;
             try
             {
                 using (var response = await Http.GetAsync(uri))
                 {
-                    shown = $"GET {uri}\n{(int)response.StatusCode} {response.ReasonPhrase}\n\n{await response.Content.ReadAsStringAsync()}";
+                    page = $"GET {uri}\n{(int)response.StatusCode} {response.ReasonPhrase}\n\n{await response.Content.ReadAsStringAsync()}";
                 }
             }
             catch (Exception ex)
             {
-                shown = $"GET {uri}\nfailed: {ex.GetBaseException().Message}";
+                page = $"GET {uri}\nfailed: {ex.GetBaseException().Message}";
             }
 
             // A later navigation replaces this one.
-            if (uri == source && !IsDisposed) Text = shown;
+            if (uri == source && !IsDisposed) Text = page;
         }
 
         private static void ReadPageMessages()

@@ -73,8 +73,8 @@ namespace System.DirectoryServices.AccountManagement
         }
 
         /// <summary>
-        /// Creates the account on its first save, where a name that is taken is refused, and so is an account
-        /// without a password unless PasswordNotRequired is set.
+        /// Creates the account on its first save, where a name that is taken is refused. The machine has Windows'
+        /// default password policy (no minimum length), so an account may be saved before its password is set.
         /// </summary>
         public override void Save()
         {
@@ -84,8 +84,6 @@ namespace System.DirectoryServices.AccountManagement
             {
                 if (AccountStore.Find(accounts, SamAccountName ?? Name) != null)
                     throw new PrincipalOperationException("The account already exists.");
-                if (!passwordSet && !PasswordNotRequired)
-                    throw new PasswordException("The password does not meet the password policy requirements.");
 
                 account = new LocalAccount { Sid = AccountStore.NextSid(accounts) };
                 accounts.Add(account);

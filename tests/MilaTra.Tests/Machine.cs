@@ -131,6 +131,7 @@ namespace MilaTra.Tests
             {
                 control = new Control();
                 control.CreateControl();
+                Application.ThreadException += (s, e) => Console.Error.WriteLine($"UI thread: {e.Exception}");
                 ready.Set();
                 Application.Run();
             }) { IsBackground = true };

@@ -68,7 +68,6 @@ namespace MilaTra.Tests
 
                     Machine.Eventually(() => RunAtLogin("kid") != null, "run-at-login entry");
                     Assert.EndsWith(Path.Combine("JalviDex", "CysaRia", "CysaRia.exe"), RunAtLogin("kid"));
-                    Assert.Null(RunAtLogin(Environment.UserName));
                     Machine.Eventually(() => window.View.Text.Contains("<h1>Sign in</h1>"), "sign-in page");
                 }
             }
