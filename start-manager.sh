@@ -13,7 +13,7 @@ cd "$(dirname "$0")"
 run="$PWD/run"
 root=http://127.0.0.1:5080
 
-dotnet build MilaTra.slnx -nologo -v quiet
+for project in src/MilaTra stubs/portal; do dotnet build "$project" -nologo -v quiet; done
 mkdir -p "$run/pf/JalviDex/Certificates" "$run/home/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/internet settings"
 cert="$run/pf/JalviDex/Certificates/rootCert.pfx"
 if [ ! -f "$cert" ]; then

@@ -12,9 +12,6 @@ namespace MilaTra
         [STAThread]
         private static void Main(string[] args)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-
             var form = new Form1();
             if (args.Contains("--hidden"))
             {

@@ -8,6 +8,7 @@ namespace MilaTra
     /// </summary>
     public static class WindowsKeyInterceptor
     {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         private static IntPtr _hookId = IntPtr.Zero;
 
         /// <summary>
@@ -22,7 +23,7 @@ namespace MilaTra
             }
             catch (Exception ex)
             {
-                Form1.Logger.Warn($"UninstallHook failed: {ex.Message}");
+                Logger.Warn($"UninstallHook failed: {ex.Message}");
             }
             _hookId = IntPtr.Zero;
         }
