@@ -89,7 +89,7 @@ namespace MilaTra.Tests
         }
 
         [Fact]
-        public void AllowedSiteIsRelayed_BlockedAndUnlistedSitesGoToTheParentRequestPage()
+        public async Task AllowedSiteIsRelayed_BlockedAndUnlistedSitesGoToTheParentRequestPage()
         {
             var allowed = Machine.Exchange(8000, $"GET http://localhost:{origin.Port}/lesson HTTP/1.1\r\nHost: localhost\r\nProxy-Connection: keep-alive\r\n\r\n");
             Assert.StartsWith("HTTP/1.1 200 OK", allowed);
@@ -103,7 +103,7 @@ namespace MilaTra.Tests
                     Assert.StartsWith("HTTP/1.1 302", answer);
                     var location = Regex.Match(answer, @"Location: (\S+)").Groups[1].Value;
                     Assert.StartsWith($"{Portal.WebsiteRoot}/Allow?xd=", location);
-                    Assert.Contains($"asks to visit <b>{url}</b>", http.GetStringAsync(location).Result);
+                    Assert.Contains($"asks to visit <b>{url}</b>", await http.GetStringAsync(location));
                 }
             }
 
