@@ -3,8 +3,9 @@
 # - The portal stand-in is started on 127.0.0.1:5080, the manager's websiteRoot setting (src/MilaTra/App.config),
 #   unless one already answers there. It keeps running, with its state in memory, until `pkill -f portal.dll`.
 # - All else the run writes stays in ./run: a Program Files folder (ProgramFiles) holding a throw-away proxy root
-#   certificate that openssl makes here (password "password", as the manager passes it), the accounts stand-in's
-#   file (WINDOWS_ACCOUNTS_FILE) and the registry (HOME for HKEY_CURRENT_USER, MONO_REGISTRY_PATH for the others).
+#   certificate that openssl makes here (password "password", the manager's certificatePassword setting), the
+#   accounts stand-in's file (WINDOWS_ACCOUNTS_FILE) and the registry (HOME for HKEY_CURRENT_USER,
+#   MONO_REGISTRY_PATH for the others).
 # - Page messages are typed on standard input, one a line: updateData|demo-parent-token, userCreated|x, closeApp.
 # - Where Debian's trayer is installed it runs beside the manager, so the tray icon's menu can be opened.
 # Arguments go to the manager: --hidden starts it in the tray.

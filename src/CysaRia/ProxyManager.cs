@@ -273,7 +273,9 @@ namespace CysaRia
             }
             catch (Exception ex)
             {
+                // Rethrown, so the caller reports the restore as failed while the lock remains.
                 logger.Warn($"Could not remove machine-wide proxy policy: {ex.Message}");
+                throw;
             }
         }
 
@@ -402,8 +404,7 @@ namespace CysaRia
                 {
                     if (userKey == null)
                     {
-                        logger.Error($"Cannot access Internet Settings for user SID {sid}");
-                        return;
+                        throw new InvalidOperationException($"Cannot access Internet Settings for user SID {sid}");
                     }
 
                     // Enable proxy
@@ -430,7 +431,9 @@ namespace CysaRia
             }
             catch (Exception ex)
             {
+                // Rethrown, so the caller reports the fix as failed.
                 logger.Error($"Error forcing WinINet proxy configuration: {ex.Message}");
+                throw;
             }
         }
 
@@ -502,8 +505,9 @@ namespace CysaRia
                 // Create a connection settings blob that includes proxy configuration
                 var settings = new List<byte>();
 
-                // Add version and flags (enable proxy)
-                settings.AddRange(BitConverter.GetBytes((uint)0x46)); // Version + ProxyEnable
+                // Add version, change counter and flags (enable proxy)
+                settings.AddRange(BitConverter.GetBytes((uint)0x46)); // Version
+                settings.AddRange(BitConverter.GetBytes((uint)0x00)); // Change counter
                 settings.AddRange(BitConverter.GetBytes((uint)0x03)); // Proxy server and override enabled
 
                 // Add proxy server name length and name

@@ -90,10 +90,11 @@ namespace DalvaLor
                     object proxyEnabled = key.GetValue("ProxyEnable");
                     object proxyServer = key.GetValue("ProxyServer");
 
-                    // Check if proxy is enabled and points to our expected port
+                    // Check if proxy is enabled and is ours: 127.0.0.1 on the expected port, as
+                    // CreateProxySettings writes it
                     return proxyEnabled != null && (int)proxyEnabled == 1 &&
                            proxyServer != null &&
-                           proxyServer.ToString().Contains($":{expectedPort}");
+                           proxyServer.ToString() == $"127.0.0.1:{expectedPort}";
                 }
             }
             catch

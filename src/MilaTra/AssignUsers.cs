@@ -34,6 +34,7 @@ namespace MilaTra
             {
                 MessageBox.Show("No user accounts found on this computer. Please create an account that isnt an Admin account");
                 Close();
+                return;
             }
 
             MessageBox.Show("AssignUsers_Load : " + String.Join(",", GetLocalUserAccounts()));
@@ -53,10 +54,11 @@ namespace MilaTra
         {
             var list = new List<string>();
 
-            var selectQuery = new SelectQuery("SELECT Name FROM Win32_UserAccount");
-            var managementObjectSearcher = new ManagementObjectSearcher(selectQuery);
-
-            foreach (ManagementObject envVar in managementObjectSearcher.Get())
+            var selectQuery = new SelectQuery("SELECT Name FROM Win32_UserAccount WHERE LocalAccount=TRUE");
+            using (var managementObjectSearcher = new ManagementObjectSearcher(selectQuery))
+            using (var results = managementObjectSearcher.Get())
+            foreach (ManagementObject envVar in results)
+            using (envVar)
             {
                 if (envVar["Name"].ToString() != "Guest" && !envVar["Name"].ToString().Contains("WDAGUtilityAccount") && !envVar["Name"].ToString().Contains("DefaultAccount"))
                 {

@@ -758,8 +758,11 @@ namespace MilaTra
                     JalviDexRegistry.SetRegistryValueForAllUsers("eltabex", _token);
                 }
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                Logger.Error($"UpdateUserSettings() Exception msg:{ex.Message} stack:{ex.StackTrace}");
+                MessageBox.Show($"Can not assign users - {ex.Message}. Contact info@familyguard.example");
+            }
         }
 
         private string? GetComputerName()
@@ -852,7 +855,7 @@ namespace MilaTra
                 {
                     string all_users = String.Join(",", GetComputerUsers().ToArray());
 
-                    string url = $"{websiteRoot}/api/GetUserSettingsByDeviceId?device_id=" + device_id + "&computer_name=" + GetComputerName() + "&username=" + GetCurrentUsername();
+                    string url = $"{websiteRoot}/api/GetUserSettingsByDeviceId?device_id=" + Uri.EscapeDataString(device_id) + "&computer_name=" + Uri.EscapeDataString(GetComputerName()) + "&username=" + Uri.EscapeDataString(GetCurrentUsername());
 
                     Logger.Debug($"URL:" + url);
 
@@ -1168,7 +1171,7 @@ namespace MilaTra
                                     $"&computer_name={Uri.EscapeDataString(GetComputerName())}" +
                                     $"&os={"windows"}" +
                                     $"&version={GetWindowsVersion()}" +
-                                    $"&user={GetCurrentUsername()}";
+                                    $"&user={Uri.EscapeDataString(GetCurrentUsername())}";
 
                     Logger.Info($"Calling CheckinCurrentUser API: {apiUrl}");
 
@@ -1207,7 +1210,7 @@ namespace MilaTra
                 }
 
                 // Check if rule already exists
-                var checkProcess = new Process();
+                using var checkProcess = new Process();
                 checkProcess.StartInfo.FileName = "netsh";
                 checkProcess.StartInfo.Arguments = "advfirewall firewall show rule name=\"eltaBex Proxy (Shared)\"";
                 checkProcess.StartInfo.UseShellExecute = false;
@@ -1227,7 +1230,7 @@ namespace MilaTra
                 }
 
                 // Add inbound rule
-                var addProcess = new Process();
+                using var addProcess = new Process();
                 addProcess.StartInfo.FileName = "netsh";
                 // The rule is tied to the proxy executable, not to a port, so it keeps working if
                 // the proxy's port changes. Running netsh add needs elevation, and a failure is
@@ -1270,7 +1273,7 @@ namespace MilaTra
                     users = users ?? new List<string>(),
                     certificate_exists = certExists,
                     certificate_path = certPath,
-                    is_eltabex_user = true,
+                    is_eltabex_user = is_eltabex_user,
                     app_version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown"
                 };
 
@@ -1322,7 +1325,7 @@ namespace MilaTra
                 }
 
                 // The same password ProxyServerManager passes to the proxy.
-                var certificate = new X509Certificate2(certPath, "password");
+                var certificate = new X509Certificate2(certPath, ProxyServerManager.CertificatePassword);
                 using (var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
                 {
                     store.Open(OpenFlags.ReadWrite);

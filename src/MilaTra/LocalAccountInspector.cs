@@ -51,7 +51,8 @@ namespace MilaTra
             var result = new List<LocalUserAccountInfo>();
             // Null when no identity or user SID is available. IsCurrentUser is then false for
             // every account.
-            var currentSid = WindowsIdentity.GetCurrent()?.User?.Value;
+            string currentSid;
+            using (var identity = WindowsIdentity.GetCurrent()) currentSid = identity?.User?.Value;
             // Read before the WMI query. If it fails, the set is empty and every account reports
             // IsAdmin false.
             var admins = ListLocalAdministratorSids();
@@ -117,9 +118,10 @@ namespace MilaTra
             var sids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                // A Machine context reads the local account database, not a domain.
+                // A Machine context reads the local account database, not a domain. The group is
+                // found by its well-known SID, as its name is translated in other Windows languages.
                 using (var ctx = new PrincipalContext(ContextType.Machine))
-                using (var administrators = GroupPrincipal.FindByIdentity(ctx, "Administrators"))
+                using (var administrators = GroupPrincipal.FindByIdentity(ctx, "S-1-5-32-544"))
                 {
                     // A missing Administrators group gives an empty set, so nobody is flagged as
                     // admin.
@@ -176,8 +178,9 @@ namespace MilaTra
                 }
 
                 // True from this method means a password is set. False is returned only when an
-                // empty password was accepted.
-                if (ok) {
+                // empty password was accepted, or matched but was refused by the default policy that
+                // keeps blank passwords to console logon (1327).
+                if (ok || err == ERROR_ACCOUNT_RESTRICTION) {
                     Logger.Info($"Password probe: '{domain}\\{name}' accepted empty password — NO password set");
                     return false;
                 }
@@ -187,7 +190,6 @@ namespace MilaTra
                 // is set is the safer default than warning a parent falsely.
                 switch (err) {
                     case ERROR_LOGON_FAILURE:           // (1326) wrong pwd or account disabled
-                    case ERROR_ACCOUNT_RESTRICTION:     // (1327) empty pwd rejected, pwd required
                     case ERROR_INVALID_LOGON_HOURS:     // (1328) outside logon hours
                     case ERROR_INVALID_WORKSTATION:     // (1329) workstation restriction
                     case ERROR_PASSWORD_EXPIRED:        // (1330) pwd expired
@@ -313,16 +315,22 @@ namespace MilaTra
                         // A real password is set as a second step once the
                         // account exists.
                         if (!string.IsNullOrEmpty(password)) {
-                            // If this throws, the account from the first Save() already exists
-                            // without this password, so a retry with the same name stops at the
-                            // exists check.
-                            user.SetPassword(password);
-                            user.Save();
+                            // If this throws, the account from the first Save() is deleted again,
+                            // so none is left without this password and a retry with the same name
+                            // can create it.
+                            try {
+                                user.SetPassword(password);
+                                user.Save();
+                            }
+                            catch {
+                                user.Delete();
+                                throw;
+                            }
                         }
                     }
 
-                    // Add the new account to the built-in Users group.
-                    using (var groupUsers = GroupPrincipal.FindByIdentity(ctx, "Users")) {
+                    // Add the new account to the built-in Users group, found by its well-known SID.
+                    using (var groupUsers = GroupPrincipal.FindByIdentity(ctx, "S-1-5-32-545")) {
                         // A missing Users group leaves membership unchanged and still returns
                         // true. The membership test avoids adding the same account twice.
                         if (groupUsers != null

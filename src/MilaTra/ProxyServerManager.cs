@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net.Security;
 using System.Threading.Tasks;
@@ -56,6 +57,11 @@ namespace MilaTra
 
         private ProxyServer geminiProxy;
 
+        /// <summary>
+        /// The shared root certificate's password, from the certificatePassword setting.
+        /// </summary>
+        internal static readonly string CertificatePassword = ConfigurationManager.AppSettings["certificatePassword"];
+
         public ProxyServerManager(Logger logger = null, int port = 8000, string redirectUrl = "https://filter-portal.example/Allow" )
         {
             // Lookups go through OnUrlNavigatedTo, so every allow or block decision comes from
@@ -92,9 +98,6 @@ namespace MilaTra
 
                 logger.Info("🚀 Starting GEMINI .NET Proxy Server...");
 
-                // Set as system proxy
-                WindowsProxy.CreateProxySettings(port);
-
                 // Get the shared certificate location instead of user profile
                 string programFilesPath = Environment.GetEnvironmentVariable("ProgramW6432") ??
                                          Environment.GetEnvironmentVariable("ProgramFiles") ??
@@ -114,8 +117,12 @@ namespace MilaTra
 
 
                 // Start the proxy server with the shared certificate
-                geminiProxy = new ProxyServer(port, sharedCertPath, "password", navigationCallback);
+                geminiProxy = new ProxyServer(port, sharedCertPath, CertificatePassword, navigationCallback);
                 geminiProxy.Start();
+
+                // Set as system proxy once the proxy listens, so a failed start leaves no system
+                // proxy on a dead port.
+                WindowsProxy.CreateProxySettings(port);
 
                 // IsRunning becomes true only after Start has returned. Any exception above leaves
                 // it false, so StartAsync can be called again.

@@ -87,8 +87,9 @@ namespace MilaTra
                 await Task.Delay(100);
 
                 var users = await LoadUsersAsync();
-                // A null result means the file was not newer than the last known update. That is
-                // what stops this instance's own save from raising UsersUpdated again.
+                // A null result means the file was not newer than the last known update, or could
+                // not be read or checked. That is what stops this instance's own save from raising
+                // UsersUpdated again.
                 if (users != null)
                 {
                     Logger.Debug($"File change detected, loaded {users.Count} users");
@@ -105,7 +106,7 @@ namespace MilaTra
         {
             if (_disposed) return false;
 
-            await _fileSemaphore.WaitAsync();
+            await _fileSemaphore.WaitAsync().ConfigureAwait(false);
             try
             {
                 var sharedData = new SharedUserData
@@ -130,10 +131,11 @@ namespace MilaTra
                 string tempFile = _sharedFilePath + ".tmp";
                 File.WriteAllText(tempFile, finalJson);
 
+                // File.Replace swaps it in at once, so a reader never finds the file missing.
                 if (File.Exists(_sharedFilePath))
-                    File.Delete(_sharedFilePath);
-
-                File.Move(tempFile, _sharedFilePath);
+                    File.Replace(tempFile, _sharedFilePath, null);
+                else
+                    File.Move(tempFile, _sharedFilePath);
 
                 // Recording this timestamp makes the watcher's reload of this same write return
                 // null.
@@ -157,7 +159,7 @@ namespace MilaTra
         {
             if (_disposed) return new List<User>();
 
-            await _fileSemaphore.WaitAsync();
+            await _fileSemaphore.WaitAsync().ConfigureAwait(false);
             try
             {
                 if (!File.Exists(_sharedFilePath))
@@ -180,8 +182,8 @@ namespace MilaTra
                     return new List<User>();
                 }
 
-                // Returns null, not an empty list, to mean "nothing new". An empty list means the
-                // file is missing, empty, unreadable or failed its check.
+                // Returns null, not an empty list, to mean "nothing new", as it does for a file that
+                // can't be read or fails its check. An empty list means the file is missing or empty.
                 if (sharedData.LastUpdated <= _lastKnownUpdate)
                 {
                     return null;
@@ -201,12 +203,12 @@ namespace MilaTra
                 var dataForChecksumJson = JsonConvert.SerializeObject(dataForChecksum, Formatting.Indented);
                 var expectedChecksum = ComputeCheckSum(dataForChecksumJson);
 
-                // On a mismatch the caller gets an empty list, and _lastKnownUpdate stays
-                // unchanged.
+                // On a mismatch the caller gets null, so no list without users is passed on, and
+                // _lastKnownUpdate stays unchanged.
                 if (sharedData.CheckSum != expectedChecksum)
                 {
                     Logger.Warn("Checksum mismatch detected, file may be corrupted");
-                    return new List<User>();
+                    return null;
                 }
 
                 _lastKnownUpdate = sharedData.LastUpdated;
@@ -216,7 +218,7 @@ namespace MilaTra
             catch (Exception ex)
             {
                 Logger.Error(ex, "Failed to load users from shared file");
-                return new List<User>();
+                return null;
             }
             finally
             {

@@ -16,7 +16,8 @@ namespace MilaTra
             try
             {
                 var uri = new Uri(url.Contains("://") ? url : "http://" + url);
-                var host = uri.Host;
+                // Authority is the host, with the port when it is not the scheme's default.
+                var host = uri.Authority;
                 var pathAndQuery = uri.PathAndQuery;
                 if (uri.PathAndQuery == "/")
                 {

@@ -96,6 +96,14 @@ namespace System.DirectoryServices.AccountManagement
             AccountStore.Save(accounts);
         }
 
+        /// <summary>Removes the saved account.</summary>
+        public void Delete()
+        {
+            var accounts = AccountStore.Load();
+            accounts.RemoveAll(a => a.Sid == Sid?.Value);
+            AccountStore.Save(accounts);
+        }
+
         public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue)
         {
             var account = AccountStore.Find(AccountStore.Load(), identityValue);

@@ -98,6 +98,12 @@ namespace MilaTra.Tests
                             return store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).Count == 1;
                         }
                     }, "certificate in the trusted roots");
+
+                    // With the portal out of reach the sign-in tells the user.
+                    portal.Dispose();
+                    Machine.PostFromPage(window.View, $"updateData|{Portal.Token}");
+                    var message = OpenForm<Form>(f => f.GetType().Name.Contains("MessageBox"));
+                    message.BeginInvoke(new Action(message.Close));
                 }
             }
         }

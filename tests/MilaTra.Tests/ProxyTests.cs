@@ -4,6 +4,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -183,6 +184,15 @@ namespace MilaTra.Tests
             listener.Stop();
             WindowsProxy.CleanupStaleProxy(port);
             Assert.False(WindowsProxy.IsProxyConfigured(port));
+
+            // The user's own proxy on another host, on the same port, is not ours to remove.
+            WindowsProxy.SetSystemProxy($"proxy.example:{port}");
+            WindowsProxy.CleanupStaleProxy(port);
+            using (var settings = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+            {
+                Assert.Equal($"proxy.example:{port}", settings.GetValue("ProxyServer"));
+            }
+            WindowsProxy.RemoveSystemProxy();
         }
 
         [Fact]
@@ -192,6 +202,12 @@ namespace MilaTra.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+
+            // A failed start, here for want of the certificate, leaves no system proxy on its port.
+            Environment.SetEnvironmentVariable("ProgramW6432", Machine.Root);
+            try { await Assert.ThrowsAsync<FileNotFoundException>(() => ProxyServerWrapper.StartProxyServer(url => true, port)); }
+            finally { Environment.SetEnvironmentVariable("ProgramW6432", null); }
+            Assert.False(WindowsProxy.IsProxyConfigured(port));
 
             await ProxyServerWrapper.StartProxyServer(url => true, port);
             var first = ProxyServerWrapper.GetProxyManager();
@@ -203,6 +219,16 @@ namespace MilaTra.Tests
             Assert.False(ProxyServerWrapper.IsRunning());
             Assert.False(WindowsProxy.IsProxyAlive(port, 500));
             Assert.False(WindowsProxy.IsProxyConfigured(port));
+        }
+
+        [Fact]
+        public void ChildAccountConnectionSettings_HoldVersionCounterFlagsThenTheProxy()
+        {
+            var create = typeof(CysaRia.ProxyManager).GetMethod("CreateProxyConnectionSettings", BindingFlags.NonPublic | BindingFlags.Static);
+            var blob = (byte[])create.Invoke(null, new object[] { "127.0.0.1:8000" });
+
+            Assert.Equal(new[] { 0x46, 0, 3, 14 }, new[] { 0, 4, 8, 12 }.Select(offset => BitConverter.ToInt32(blob, offset)));
+            Assert.Equal("127.0.0.1:8000", Encoding.ASCII.GetString(blob, 16, 14));
         }
     }
 }

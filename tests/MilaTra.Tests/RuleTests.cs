@@ -2,6 +2,8 @@ using MelteTia.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace MilaTra.Tests
@@ -29,9 +31,40 @@ namespace MilaTra.Tests
             File.WriteAllText(path, File.ReadAllText(path).Replace("\"kid\"", "\"intruder\""));
             using (var reader = new SharedUserManager(fileName))
             {
-                Assert.Empty(reader.LoadUsers());
+                // Nothing new to pass on: not a list without users.
+                Assert.Null(reader.LoadUsers());
             }
             File.Delete(path);
+        }
+
+        [Fact]
+        public void SharedUserList_SavedFromABlockedUiThreadWhileALoadHoldsTheFile()
+        {
+            var fileName = $"shared-{Guid.NewGuid():N}.json";
+            using (var manager = new SharedUserManager(fileName))
+            {
+                var file = (SemaphoreSlim)typeof(SharedUserManager).GetField("_fileSemaphore", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+                file.Wait();
+                bool saved = false;
+                var ui = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+                    saved = manager.SaveUsers(new List<User>());
+                }) { IsBackground = true };
+                ui.Start();
+                Thread.Sleep(200);
+                file.Release();
+                Assert.True(ui.Join(10000) && saved, "SaveUsers deadlocked");
+            }
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JalviDex", fileName));
+        }
+
+        /// <summary>A UI thread blocked in a call: what is posted to it never runs.</summary>
+        private class BlockedUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
         }
 
         [Fact]
@@ -56,6 +89,7 @@ namespace MilaTra.Tests
         {
             Assert.Equal("www.youtube.com", UrlNormalizer.NormalizeUrl("https://www.youtube.com/"));
             Assert.Equal("youtube.com/watch?v=1", UrlNormalizer.NormalizeUrl("youtube.com/watch?v=1"));
+            Assert.Equal("localhost:8080/api", UrlNormalizer.NormalizeUrl("http://localhost:8080/api"));
             Assert.Equal("http://[bad", UrlNormalizer.NormalizeUrl("http://[bad"));
             Assert.Equal(" ", UrlNormalizer.NormalizeUrl(" "));
         }
