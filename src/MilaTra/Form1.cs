@@ -111,7 +111,7 @@ namespace MilaTra
             var contextMenu = new ContextMenu();
             contextMenu.MenuItems.Add("Show App", new EventHandler(ContextMenuShowApp));
             contextMenu.MenuItems.Add("Add child", new EventHandler(btnAddChild_Click));
-            contextMenu.MenuItems.Add("Assign users", new EventHandler(button2_Click));
+            contextMenu.MenuItems.Add("Assign users", new EventHandler(btnAssignUsers_Click));
             contextMenu.MenuItems.Add("Exit", new EventHandler(ContextMenuExit));
             notifyIconObject.ContextMenu = contextMenu;
 
@@ -291,16 +291,16 @@ namespace MilaTra
                 bool checkinSuccess = await CheckinCurrentUser();
                 Logger.Info($"CheckinCurrentUser result: {checkinSuccess}");
 
-                var (Username, UserType) = GetCurrentUserInfo();
+                var (username, userType) = GetCurrentUserInfo();
 
                 // Now check if current user is a eltabex user
                 current3eyesUsers = await Get3EyesUsers();
-                Logger.Info($"Current user:{Username} eltabex:{string.Join(",", current3eyesUsers)} isAdmin:{UserType == MilaTra.UserType.Administrator}");
+                Logger.Info($"Current user:{username} eltabex:{string.Join(",", current3eyesUsers)} isAdmin:{userType == UserType.Administrator}");
 
                 // Lower-cased so the comparison below is case-insensitive against server
                 // usernames. This assignment must happen before SetAppToRunForAll3EyesUsers and
                 // the startup report, because both read static state.
-                current_username = Username.ToLower();
+                current_username = username.ToLower();
 
                 // Get3EyesUsers returns an empty list both on failure and on a null response, so
                 // this branch only guards against other changes.
@@ -594,14 +594,14 @@ namespace MilaTra
                         if (response.IsSuccessStatusCode)
                         {
                             var json = response.Content.ReadAsStringAsync().Result;
-                            var data2 = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
+                            var childUsers = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
 
-                            if (data2 != null)
+                            if (childUsers != null)
                             {
                                 // Each key is a username and each value a user id. SetUser per
                                 // entry updates existing names, and everything is saved once after
                                 // the loop.
-                                foreach (var kvp in data2)
+                                foreach (var kvp in childUsers)
                                 {
                                     userStorage.SetUser(kvp.Key, kvp.Value);
                                 }
@@ -632,7 +632,7 @@ namespace MilaTra
 
         #endregion
 
-        private void button2_Click(object sender, EventArgs e)
+        private void btnAssignUsers_Click(object sender, EventArgs e)
         {
             AssignUsers assign_users = new AssignUsers();
             assign_users.ShowDialog();
@@ -860,18 +860,18 @@ namespace MilaTra
                     Logger.Debug($"URL:" + url);
 
                     // get all user settings in one go.
-                    string xml = client.DownloadString(url);
+                    string json = client.DownloadString(url);
 
-                    if (string.IsNullOrWhiteSpace(xml))
+                    if (string.IsNullOrWhiteSpace(json))
                     {
                         Logger.Error("Failed to get rule xml from server");
                         return;
                     }
 
-                    Logger.Info("Got server XML[" + xml + $"] for device-id[" + device_id + "] url:" + url);
+                    Logger.Info("Got server XML[" + json + $"] for device-id[" + device_id + "] url:" + url);
 
                     // Deserialize the JSON response into an AllUserSettings object
-                    allUserSettings = JsonConvert.DeserializeObject<AllUserSettings>(xml);
+                    allUserSettings = JsonConvert.DeserializeObject<AllUserSettings>(json);
 
                     // This throws if blacklists is missing. The catch below then skips
                     // UpdateUserSettings.
