@@ -57,12 +57,12 @@ namespace MilaTra
             var selectQuery = new SelectQuery("SELECT Name FROM Win32_UserAccount WHERE LocalAccount=TRUE");
             using (var managementObjectSearcher = new ManagementObjectSearcher(selectQuery))
             using (var results = managementObjectSearcher.Get())
-            foreach (ManagementObject envVar in results)
-            using (envVar)
+            foreach (ManagementObject userAccount in results)
+            using (userAccount)
             {
-                if (envVar["Name"].ToString() != "Guest" && !envVar["Name"].ToString().Contains("WDAGUtilityAccount") && !envVar["Name"].ToString().Contains("DefaultAccount"))
+                if (userAccount["Name"].ToString() != "Guest" && !userAccount["Name"].ToString().Contains("WDAGUtilityAccount") && !userAccount["Name"].ToString().Contains("DefaultAccount"))
                 {
-                    list.Add(envVar["Name"].ToString());
+                    list.Add(userAccount["Name"].ToString());
                 }
             }
             return list;

@@ -77,11 +77,11 @@ namespace MilaTra
             if (string.IsNullOrWhiteSpace(domain))
                 return;
 
-            var reversedDomainStr = domain.ToCharArray();
-            Array.Reverse(reversedDomainStr);
+            var reversedDomain = domain.ToCharArray();
+            Array.Reverse(reversedDomain);
 
             var currentNode = root;
-            foreach (var c in reversedDomainStr)
+            foreach (var c in reversedDomain)
             {
                 if (!currentNode.Children.TryGetValue(c, out TrieNode nextNode))
                 {
@@ -101,10 +101,10 @@ namespace MilaTra
             if (string.IsNullOrWhiteSpace(domain))
                 return false;
 
-            var reversedDomainStr = domain.ToCharArray();
-            Array.Reverse(reversedDomainStr);
+            var reversedDomain = domain.ToCharArray();
+            Array.Reverse(reversedDomain);
 
-            return RemoveRecursive(root, reversedDomainStr, 0);
+            return RemoveRecursive(root, reversedDomain, 0);
         }
 
         /// <summary>

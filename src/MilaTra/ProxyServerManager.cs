@@ -73,11 +73,11 @@ namespace MilaTra
             this.redirectUrl = redirectUrl;
 
             // preload allowed url for support sites
-            foreach (var _url in supportDomains)
+            foreach (var domain in supportDomains)
             {
                 // The second argument is true here, while UpdateUserSettings passes false for
                 // entries that come from user settings.
-                domainAcl.AddToWhitelist(_url, true);
+                domainAcl.AddToWhitelist(domain, true);
             }
 
         }
