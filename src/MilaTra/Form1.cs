@@ -88,7 +88,7 @@ namespace MilaTra
         {
             InitializeComponent();
 
-            webViewMain.Dock = System.Windows.Forms.DockStyle.Fill;
+            webViewMain.Dock = DockStyle.Fill;
 
             // Size the window to 90% of the working area of the current screen and centre it
             var screen = Screen.FromPoint(Cursor.Position) ?? Screen.PrimaryScreen;
@@ -116,7 +116,7 @@ namespace MilaTra
             notifyIconObject.ContextMenu = contextMenu;
 
             // Timer to update screen time label
-            var updateTimer = new System.Windows.Forms.Timer();
+            var updateTimer = new Timer();
             // Every 5 seconds the tracker total is read. Nothing is displayed.
             updateTimer.Interval = 5000; // 5 seconds
             updateTimer.Tick += (s, e) => UpdateScreenTimeLabel();
@@ -743,7 +743,7 @@ namespace MilaTra
                         // Install certificate in background so UI doesn't freeze
                         _ = Task.Run(async () =>
                         {
-                            await System.Threading.Tasks.Task.Delay(4000);
+                            await Task.Delay(4000);
                             await InstallProxyCertificate();
                             await CopyCertificateToAppData();
                         });
@@ -1043,7 +1043,7 @@ namespace MilaTra
                 foreach (var mapping in userMappings)
                 {
                     // userMappings contains Username -> UserId mapping
-                    currentUsers.Add(new MelteTia.Models.User
+                    currentUsers.Add(new User
                     {
                         UserId = Guid.TryParse(mapping.Value, out var parsedGuid) ? parsedGuid : Guid.NewGuid(),
                         Username = mapping.Key, // Key is Username in user_mappings.json
@@ -1169,7 +1169,7 @@ namespace MilaTra
                     string apiUrl = $"{websiteRoot}/api/CheckinCurrentUser" +
                                     $"?deviceId={Uri.EscapeDataString(device_id)}" +
                                     $"&computer_name={Uri.EscapeDataString(GetComputerName())}" +
-                                    $"&os={"windows"}" +
+                                    $"&os=windows" +
                                     $"&version={GetWindowsVersion()}" +
                                     $"&user={Uri.EscapeDataString(GetCurrentUsername())}";
 
@@ -1197,7 +1197,7 @@ namespace MilaTra
             try
             {
                 // Use the shared proxy location.
-                var proxyPath = System.IO.Path.Combine(
+                var proxyPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     "eltaBex", "3Prox", "eltaBexProxy.exe");
 
@@ -1274,7 +1274,7 @@ namespace MilaTra
                     certificate_exists = certExists,
                     certificate_path = certPath,
                     is_eltabex_user = is_eltabex_user,
-                    app_version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown"
+                    app_version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown"
                 };
 
                 string json = JsonConvert.SerializeObject(report);
@@ -1288,7 +1288,7 @@ namespace MilaTra
                     {
                         using (var httpClient = CreateDirectHttpClient(15))
                         {
-                            var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+                            var content = new StringContent(json, Encoding.UTF8, "application/json");
                             var resp = httpClient.PostAsync(reportUrl, content).Result;
                             Logger.Info($"Manager startup report sent: {resp.StatusCode}");
                         }

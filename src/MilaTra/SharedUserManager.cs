@@ -23,7 +23,7 @@ namespace MilaTra
         /// <summary>
         /// Raised on a watcher thread, not on the caller's thread, with the freshly loaded list.
         /// </summary>
-        public event Action<List<MelteTia.Models.User>> UsersUpdated;
+        public event Action<List<User>> UsersUpdated;
 
         private readonly object _lockObject = new object();
         /// <summary>
