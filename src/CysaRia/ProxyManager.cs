@@ -327,7 +327,7 @@ namespace CysaRia
                 // Step 1: Verify current proxy configuration
                 VerifyProxyConfiguration(sid, proxyAddress);
 
-                // Step 2: Force proxy settings at WINETAPI level  
+                // Step 2: Force proxy settings at WinINet level
                 ForceWinINetProxyConfiguration(sid, proxyAddress);
 
                 // Step 3: Remove any proxy auto-detection that might bypass our proxy
