@@ -565,6 +565,7 @@ namespace MilaTra
             // of the proxy or hooks.
             if (data.StartsWith("closeApp"))
             {
+                notifyIconObject.Visible = false;
                 Environment.Exit(0);
             }
             else
